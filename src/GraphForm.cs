@@ -1423,7 +1423,9 @@ namespace UPG
             int lastNl = -1;
             // Only whole lines up to the last '\n' byte are consumed. A half-written trailing line
             // stays in the file past _cPos and is re-read on the next call.
-            for (int i = buf.Length - 1; i >= 0; i--) if (buf[i] == 10) { lastNl = i; break; }
+            // In UTF-16 LE the newline ends one byte after its 0x0A byte.
+            int nlEnd = _cEnc == System.Text.Encoding.Unicode ? 1 : 0;
+            for (int i = buf.Length - 1 - nlEnd; i >= 0; i--) if (buf[i] == 10) { lastNl = i + nlEnd; break; }
             // If the chunk holds no newline at all, the file length is remembered and nothing is
             // consumed. On a later call with the same length, the file is treated as finished, and
             // the whole chunk is taken as a final line without a terminator.
@@ -1547,6 +1549,11 @@ namespace UPG
                 // The flag is cleared before the early returns below, so a request to redraw is
                 // used up even if there turns out to be nothing to draw.
                 _forceRender = false;
+                // The start time is refreshed on every redraw from the file name, or failing that
+                // from the file creation time. It moves every plotted timestamp.
+                DateTime nameStart = ParseStartTimeFromFileName(_logFilePath);
+                if (nameStart != DateTime.MinValue) _experimentStart = nameStart;
+                else { try { _experimentStart = File.GetCreationTime(_logFilePath); } catch { } }
                 if (_cElapsed.Count > 0)
                 {
                     // The first and last data times, as OLE dates, bound the zoom and the
@@ -1556,11 +1563,6 @@ namespace UPG
                     _lastDataX = (_experimentStart + _cElapsed[_cElapsed.Count - 1]).ToOADate();
                 }
                 if (elapsedList.Count == 0) return;
-                // The start time is refreshed on every redraw from the file name, or failing that
-                // from the file creation time. It moves every plotted timestamp.
-                DateTime nameStart = ParseStartTimeFromFileName(_logFilePath);
-                if (nameStart != DateTime.MinValue) _experimentStart = nameStart;
-                else { try { _experimentStart = File.GetCreationTime(_logFilePath); } catch { } }
                 TimeSpan curElapsed = elapsedList[elapsedList.Count - 1];
                 int crystLoadIdx = -1;
                 double crystTempNorm = 0;
@@ -1712,7 +1714,6 @@ namespace UPG
                     // The remembered view is preferred over the axis limits, since the axis values
                     // can be NaN (automatic) after UpdateTimeWindow.
                     if (!double.IsNaN(_viewMinOA) && _viewMaxOA > _viewMinOA) { saveMin = _viewMinOA; saveMax = _viewMaxOA; savedHasWindow = true; }
-                    if (_lastDataX > 0) saveLastX = _lastDataX;
                 }
                 // Only the four plotted series are rebuilt. Load is shown as text, not as a
                 // series.
