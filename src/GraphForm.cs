@@ -1549,6 +1549,7 @@ namespace UPG
                 // The flag is cleared before the early returns below, so a request to redraw is
                 // used up even if there turns out to be nothing to draw.
                 _forceRender = false;
+                if (elapsedList.Count == 0) return;
                 // The start time is refreshed on every redraw from the file name, or failing that
                 // from the file creation time. It moves every plotted timestamp.
                 DateTime nameStart = ParseStartTimeFromFileName(_logFilePath);
@@ -1562,7 +1563,6 @@ namespace UPG
                     _firstDataX = (_experimentStart + _cElapsed[0]).ToOADate();
                     _lastDataX = (_experimentStart + _cElapsed[_cElapsed.Count - 1]).ToOADate();
                 }
-                if (elapsedList.Count == 0) return;
                 TimeSpan curElapsed = elapsedList[elapsedList.Count - 1];
                 int crystLoadIdx = -1;
                 double crystTempNorm = 0;
