@@ -10,8 +10,6 @@ namespace UPG.Tests
     /// <summary>The chart window's jobs, each through Form1 and GraphForm as the program joins them.</summary>
     public class ChartWindowTests : UiTest
     {
-        private static readonly DateTime Start = new DateTime(2026, 12, 14, 10, 0, 0);
-
         /// <summary>The pixel of an axis value, found through the axis's own pixel-to-value mapping.</summary>
         private static int Pixel(Axis axis, double value)
         {
@@ -53,8 +51,8 @@ namespace UPG.Tests
             Assert.Equal("График — plot__14-12-2026-10-00.txt", g.Text);
             Assert.Equal(new[] { "Тверх", "Тконтр", "Тниз", "Перемещение" }, chart.Series.Select(s => s.Name));
             Assert.All(chart.Series, s => Assert.Equal(3, s.Points.Count));
-            Assert.Equal(Start.AddSeconds(10).ToOADate(), chart.Series[0].Points[0].XValue, 9);
-            Assert.Equal(Start.AddMinutes(90).ToOADate(), chart.Series[3].Points[2].XValue, 9);
+            Assert.Equal(Ui.Start.AddSeconds(10).ToOADate(), chart.Series[0].Points[0].XValue, 9);
+            Assert.Equal(Ui.Start.AddMinutes(90).ToOADate(), chart.Series[3].Points[2].XValue, 9);
             Assert.Equal(new[] { 1.5, 2.5, 3, 0.1 }, chart.Series.Select(s => s.Points[0].YValues[0]));
         }
 
@@ -130,7 +128,7 @@ namespace UPG.Tests
             Assert.Empty(x.StripLines);
             Ui.Control<CheckBox>(g, "Тконтр = 0").Checked = true;
             Assert.Equal(new[] { Color.LimeGreen, Color.Gold, Color.DodgerBlue }, x.StripLines.Select(s => s.BorderColor));
-            Assert.Equal(new[] { 30.0, 36, 5 }, x.StripLines.Select(s => Math.Round((DateTime.FromOADate(s.IntervalOffset) - Start).TotalMinutes, 3)));
+            Assert.Equal(new[] { 30.0, 36, 5 }, x.StripLines.Select(s => Math.Round((DateTime.FromOADate(s.IntervalOffset) - Ui.Start).TotalMinutes, 3)));
             Assert.Equal(new[] { 1.5.ToString("F2") + " мм", 1.8.ToString("F2") + " мм", "Кристаллизация" }, chart.Annotations.Cast<TextAnnotation>().Select(a => a.Text));
             Ui.Control<CheckBox>(g, "Тконтр = 0").Checked = false;
             Assert.Empty(x.StripLines);
@@ -148,8 +146,8 @@ namespace UPG.Tests
             Ui.Raise(Ui.Chart(g), "OnMouseWheel", Mouse(0, 500, 100, 120));
             Ui.Control<CheckBox>(g, "Показать всё").Checked = true;
             Assert.False(Ui.Get<bool>(g, "_userZoomed"));
-            Assert.Equal(Start.ToOADate(), area.AxisX.Minimum, 9);
-            Assert.Equal(Start.AddMinutes(39).ToOADate(), area.AxisX.Maximum, 9);
+            Assert.Equal(Ui.Start.ToOADate(), area.AxisX.Minimum, 9);
+            Assert.Equal(Ui.Start.AddMinutes(39).ToOADate(), area.AxisX.Maximum, 9);
             Assert.Equal(-2.5, area.AxisY.Minimum);
             Assert.Equal(3, area.AxisY.Maximum);
         }
@@ -193,10 +191,10 @@ namespace UPG.Tests
             Chart chart = Ui.Chart(g);
             ChartArea area = chart.ChartAreas[0];
             Label tip = Ui.Get<Label>(g, "_tooltipLabel");
-            Ui.Raise(chart, "OnMouseMove", Mouse(0, Pixel(area.AxisX, Start.AddMinutes(5).ToOADate()), Pixel(area.AxisY, -2.5), 0));
+            Ui.Raise(chart, "OnMouseMove", Mouse(0, Pixel(area.AxisX, Ui.Start.AddMinutes(5).ToOADate()), Pixel(area.AxisY, -2.5), 0));
             Assert.True(tip.Visible);
             Assert.Equal("10:05:00   Тверх: " + (-2.5).ToString("F2"), tip.Text);
-            Ui.Raise(chart, "OnMouseMove", Mouse(0, Pixel(area.AxisX, Start.AddMinutes(5).ToOADate()), Pixel(area.AxisY, -1), 0));
+            Ui.Raise(chart, "OnMouseMove", Mouse(0, Pixel(area.AxisX, Ui.Start.AddMinutes(5).ToOADate()), Pixel(area.AxisY, -1), 0));
             Assert.False(tip.Visible);
         }
 

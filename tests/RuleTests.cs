@@ -11,8 +11,6 @@ namespace UPG.Tests
     /// <summary>The rules the chart window's jobs rest on: parsing, incremental reading, start time, Y fit, thinning and zoom following.</summary>
     public class RuleTests : UiTest
     {
-        private static readonly DateTime Start = new DateTime(2026, 12, 14, 10, 0, 0);
-
         private static object[] Parse(GraphForm g, string line)
         {
             object[] args = { line, null, null, null, null, null, null };
@@ -83,7 +81,7 @@ namespace UPG.Tests
             Assert.Equal(-8, chart.ChartAreas[0].AxisY.Minimum);
             Assert.Equal(24, chart.ChartAreas[0].AxisY.Maximum);
             Assert.InRange(chart.Series[0].Points.Count, 2500, 5001);
-            Assert.Equal(Start.AddSeconds(5999 * 10).ToOADate(), chart.Series[0].Points.Last().XValue, 9);
+            Assert.Equal(Ui.Start.AddSeconds(5999 * 10).ToOADate(), chart.Series[0].Points.Last().XValue, 9);
             Assert.Contains(chart.Series[0].Points, p => p.YValues[0] == -6.3);
         }
 
@@ -101,10 +99,10 @@ namespace UPG.Tests
             Ui.Tick(g, "_updateTimer");
             Assert.Equal(new[] { min, max }, new[] { x.Minimum, x.Maximum });
             Ui.Raise(chart, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 0, 100, 0));
-            Assert.Equal(Start.AddMinutes(44).ToOADate(), x.Maximum, 9);
+            Assert.Equal(Ui.Start.AddMinutes(44).ToOADate(), x.Maximum, 9);
             File.AppendAllLines(log, Enumerable.Range(45, 10).Select(i => Ui.Line(i, 1, 1, 1, 1, 1)));
             Ui.Tick(g, "_updateTimer");
-            Assert.Equal(Start.AddMinutes(54).ToOADate(), x.Maximum, 9);
+            Assert.Equal(Ui.Start.AddMinutes(54).ToOADate(), x.Maximum, 9);
             Assert.Equal(max - min, x.Maximum - x.Minimum, 9);
         }
     }

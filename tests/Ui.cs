@@ -15,6 +15,8 @@ namespace UPG.Tests
     internal static class Ui
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+        /// <summary>The start time that the test logs named "…__14-12-2026-10-00.txt" carry.</summary>
+        public static readonly DateTime Start = new DateTime(2026, 12, 14, 10, 0, 0);
         public static readonly string Dir = Path.Combine(Path.GetTempPath(), "upg-tests-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>Writes a log of the given lines, each ended by a newline, and returns its path.</summary>
