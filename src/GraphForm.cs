@@ -894,7 +894,15 @@ namespace UPG
                         catch (Exception) { }
                     }
                     ws.Columns().AdjustToContents();
-                    wb.SaveAs(savePath);
+                    try { wb.SaveAs(savePath); }
+                    catch (Exception ex)
+                    {
+                        // A workbook held open by another program cannot be overwritten. The
+                        // temporary image is removed and the error is shown instead of success.
+                        try { File.Delete(pngPath); } catch { }
+                        MessageBox.Show("Ошибка записи: " + ex.Message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        return;
+                    }
                 }
                 // Deleting the temporary image is best effort, and a failure there does not block
                 // the success message.
@@ -993,18 +1001,26 @@ namespace UPG
                         }
                         
                         using (MemoryStream memStream = new MemoryStream())
+                        using (PdfDocument pdf = new PdfDocument())
                         {
                             finalBitmap.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
                             memStream.Position = 0;
-                            PdfDocument pdf = new PdfDocument();
                             PdfPage pdfPage = pdf.AddPage();
                             // One image pixel becomes one PDF point, so the page has the bitmap's
                             // pixel dimensions.
                             pdfPage.Width = XUnit.FromPoint(finalBitmap.Width);
                             pdfPage.Height = XUnit.FromPoint(finalBitmap.Height);
-                            XGraphics xgr = XGraphics.FromPdfPage(pdfPage);
-                            xgr.DrawImage(XImage.FromStream(memStream), 0, 0, pdfPage.Width, pdfPage.Height);
-                            pdf.Save(dialog.FileName);
+                            using (XGraphics xgr = XGraphics.FromPdfPage(pdfPage))
+                            using (XImage image = XImage.FromStream(memStream))
+                                xgr.DrawImage(image, 0, 0, pdfPage.Width, pdfPage.Height);
+                            // A file held open by another program cannot be overwritten, so the
+                            // error is shown instead of success.
+                            try { pdf.Save(dialog.FileName); }
+                            catch (Exception ex)
+                            {
+                                MessageBox.Show("Ошибка записи: " + ex.Message, "Ошибка", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                return;
+                            }
                             pdf.Close();
                         }
                     }
@@ -1170,6 +1186,8 @@ namespace UPG
         {
             double curMin = ca.AxisX.Minimum;
             double curMax = ca.AxisX.Maximum;
+            // An automatic axis reports NaN limits. The window is then the plotted points' span.
+            if (double.IsNaN(curMin) || double.IsNaN(curMax)) { curMin = _chart.Series[0].Points[0].XValue; curMax = _chart.Series[0].Points[_chart.Series[0].Points.Count - 1].XValue; }
             double mouseX;
             try { mouseX = ca.AxisX.PixelPositionToValue(e.X); }
             catch { mouseX = (curMin + curMax) / 2; }
@@ -1643,8 +1661,8 @@ namespace UPG
                 else
                 {
                     // Above MaxPoints rows, the rows are split into MaxPoints/2 = 2500 equal
-                    // buckets. Each bucket keeps the indices of its lowest and highest
-                    // first-series value, one index if they coincide. Example: 12000 rows gives
+                    // buckets. Each bucket keeps the indices of its lowest and highest first-series
+                    // value in time order, one index if they coincide. Example: 12000 rows gives
                     // bStep 4.8, so bucket 0 covers rows 0..3 and bucket 1 covers rows 4..8. The
                     // other series are sampled at the same indices, so their own peaks inside a
                     // bucket can be skipped.
@@ -1664,7 +1682,7 @@ namespace UPG
                             if (vv < mn) { mn = vv; mIdx = i; }
                             if (vv > mx) { mx = vv; xIdx = i; }
                         }
-                        if (mIdx != xIdx) { drawableIdx.Add(mIdx); drawableIdx.Add(xIdx); }
+                        if (mIdx != xIdx) { drawableIdx.Add(Math.Min(mIdx, xIdx)); drawableIdx.Add(Math.Max(mIdx, xIdx)); }
                         else drawableIdx.Add(mIdx);
                     }
                     // The very last row is always appended. That way the plotted line ends at the

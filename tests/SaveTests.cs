@@ -13,7 +13,7 @@ namespace UPG.Tests
     public class SaveTests : UiTest
     {
         [Fact]
-        public void PdfHoldsTheChartOnOnePageWithTheCommentBand()
+        public void PdfHoldsTheChartOnOnePageWithTheCommentBandOrReportsAFailedWrite()
         {
             Form1 main;
             GraphForm g = Ui.Open(Ui.MarkerLog("pdf__14-12-2026-10-00.txt"), out main);
@@ -29,6 +29,8 @@ namespace UPG.Tests
                 Assert.Equal(Ui.Chart(g).Height, first.Pages[0].Height.Point, 3);
                 Assert.Equal(Ui.Chart(g).Height + 40, second.Pages[0].Height.Point, 3);
             }
+            string blocked = Directory.CreateDirectory(Path.Combine(Ui.Dir, "blocked.pdf")).FullName;
+            Assert.StartsWith("Ошибка записи: ", Ui.Answer(() => Ui.Button(g, "Сохранить PDF").PerformClick(), blocked).Single());
         }
 
         [Fact]
@@ -67,12 +69,17 @@ namespace UPG.Tests
         }
 
         [Fact]
-        public void ExcelReportsMissingLogAndLogWithoutData()
+        public void ExcelReportsMissingLogLogWithoutDataAndFailedWrite()
         {
             Form1 main;
             GraphForm g = Ui.Open(Ui.Log("empty__14-12-2026-10-00.txt", new[] { "время;Тверх;Тконтр;Тниз;Усилие;Перемещение", "Конец опыта" }), out main);
             Assert.Equal(new[] { "Нет данных" }, Ui.Answer(() => Ui.Button(g, "Сохранить Excel").PerformClick(), Path.Combine(Ui.Dir, "none.xlsx")));
             Assert.False(File.Exists(Path.Combine(Ui.Dir, "none.xlsx")));
+            File.AppendAllText(Ui.Get<string>(g, "_logFilePath"), Ui.Line(0, 2, 1, 3, 10, 0) + "\n");
+            // A folder standing at the chosen path makes the write fail, as a workbook held open elsewhere does.
+            string blocked = Directory.CreateDirectory(Path.Combine(Ui.Dir, "blocked.xlsx")).FullName;
+            Assert.StartsWith("Ошибка записи: ", Ui.Answer(() => Ui.Button(g, "Сохранить Excel").PerformClick(), blocked).Single());
+            Assert.False(File.Exists(Path.Combine(Ui.Dir, "blocked_chart.png")));
             File.Delete(Ui.Get<string>(g, "_logFilePath"));
             Assert.Equal(new[] { "Лог-файл не найден" }, Ui.Answer(() => Ui.Button(g, "Сохранить Excel").PerformClick(), Path.Combine(Ui.Dir, "gone.xlsx")));
         }

@@ -127,18 +127,17 @@ namespace UPG.Tests
             timer.Interval = 200;
             timer.Tick += (s, e) =>
             {
-                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+                // Only the topmost form is answered, so a dialog under a message box is not confirmed twice.
+                Form form = Application.OpenForms.Cast<Form>().Last();
+                if (form.GetType().Name == "DialogForm")
                 {
-                    if (form.GetType().Name == "DialogForm")
-                    {
-                        form.Controls.OfType<ComboBox>().Last(c => c.GetType() == typeof(ComboBox)).Text = path;
-                        form.Controls.OfType<Button>().ElementAt(1).PerformClick();
-                    }
-                    else if (form.GetType().Name == "MessageBoxForm")
-                    {
-                        messages.Add(Get<string>(form, "msgbox_text"));
-                        form.Close();
-                    }
+                    form.Controls.OfType<ComboBox>().Last(c => c.GetType() == typeof(ComboBox)).Text = path;
+                    form.BeginInvoke((Action)form.Controls.OfType<Button>().ElementAt(1).PerformClick);
+                }
+                else if (form.GetType().Name == "MessageBoxForm")
+                {
+                    messages.Add(Get<string>(form, "msgbox_text"));
+                    form.DialogResult = DialogResult.OK;
                 }
             };
             timer.Start();
