@@ -118,7 +118,7 @@ namespace UPG.Tests
 
         /// <summary>
         /// Runs the action that opens a file dialog and then perhaps a message box: the dialog gets
-        /// the given path and is confirmed, each message box is closed; returns the messages' texts.
+        /// the given path and is confirmed, each message box is confirmed with OK; returns the messages' texts.
         /// </summary>
         public static List<string> Answer(Action action, string path)
         {
