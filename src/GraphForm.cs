@@ -380,15 +380,14 @@ namespace UPG
             if (p.Length < 6) return false;
             string[] timeParts = p[0].Trim().Split(':');
             if (timeParts.Length != 3) return false;
-            int d, h, m;
-            if (!int.TryParse(timeParts[0].Trim(), out d)) return false;
-            if (!int.TryParse(timeParts[1].Trim(), out h)) return false;
-            if (!int.TryParse(timeParts[2].Trim(), out m)) return false;
-            // The three-int TimeSpan constructor takes hours, minutes and seconds in that order,
-            // so the three colon fields land there whatever the local names say. Values past 59
-            // carry over, so "25:07:30" becomes 1 day 01:07:30. A value outside the TimeSpan range
-            // throws, and the line is then rejected.
-            try { elapsed = new TimeSpan(d, h, m); }
+            int h, m, s;
+            if (!int.TryParse(timeParts[0].Trim(), out h)) return false;
+            if (!int.TryParse(timeParts[1].Trim(), out m)) return false;
+            if (!int.TryParse(timeParts[2].Trim(), out s)) return false;
+            // The three-int TimeSpan constructor takes hours, minutes and seconds in that order.
+            // Values past 59 carry over, so "25:07:30" becomes 1 day 01:07:30. A value outside the
+            // TimeSpan range throws, and the line is then rejected.
+            try { elapsed = new TimeSpan(h, m, s); }
             catch { return false; }
             if (!TryParseDouble(p[1], out v1)) return false;
             if (!TryParseDouble(p[2], out v2)) return false;
