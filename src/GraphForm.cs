@@ -61,11 +61,11 @@ namespace UPG
         private string _perfText = "";
         private string _overlaySig = "";
         private readonly List<TimeSpan> _cElapsed = new List<TimeSpan>();
-        private readonly List<double> _cV1 = new List<double>();
-        private readonly List<double> _cV2 = new List<double>();
-        private readonly List<double> _cV3 = new List<double>();
-        private readonly List<double> _cV4 = new List<double>();
-        private readonly List<double> _cV5 = new List<double>();
+        private readonly List<double> _cTVerh = new List<double>();
+        private readonly List<double> _cTKontr = new List<double>();
+        private readonly List<double> _cTNiz = new List<double>();
+        private readonly List<double> _cLoad = new List<double>();
+        private readonly List<double> _cMove = new List<double>();
         private string _cPath = "";
         private long _cPos = 0;
         private long _cSeenLen = -1;
@@ -369,10 +369,10 @@ namespace UPG
         /// rejected. A blank or invalid load becomes 0, and any other bad field rejects the whole
         /// line.
         /// </summary>
-        private bool TryParseLine(string line, out TimeSpan elapsed, out double v1, out double v2, out double v3, out double v4, out double v5)
+        private bool TryParseLine(string line, out TimeSpan elapsed, out double tVerh, out double tKontr, out double tNiz, out double load, out double move)
         {
             elapsed = TimeSpan.Zero;
-            v1 = v2 = v3 = v4 = v5 = 0;
+            tVerh = tKontr = tNiz = load = move = 0;
             if (string.IsNullOrWhiteSpace(line)) return false;
             if (line.Contains("время;") || line.Contains("Конец") || line.Contains("Продолжительность") || line.Contains("___"))
                 return false;
@@ -389,11 +389,11 @@ namespace UPG
             // TimeSpan range throws, and the line is then rejected.
             try { elapsed = new TimeSpan(h, m, s); }
             catch { return false; }
-            if (!TryParseDouble(p[1], out v1)) return false;
-            if (!TryParseDouble(p[2], out v2)) return false;
-            if (!TryParseDouble(p[3], out v3)) return false;
-            if (p.Length > 4 && !string.IsNullOrWhiteSpace(p[4])) { if (!TryParseDouble(p[4], out v4)) v4 = 0; }
-            if (!TryParseDouble(p[5], out v5)) return false;
+            if (!TryParseDouble(p[1], out tVerh)) return false;
+            if (!TryParseDouble(p[2], out tKontr)) return false;
+            if (!TryParseDouble(p[3], out tNiz)) return false;
+            if (p.Length > 4 && !string.IsNullOrWhiteSpace(p[4])) { if (!TryParseDouble(p[4], out load)) load = 0; }
+            if (!TryParseDouble(p[5], out move)) return false;
             return true;
         }
 
@@ -1399,7 +1399,7 @@ namespace UPG
                 _cBom = 0;
                 _cEnc = null;
                 _cSeenLen = -1;
-                _cElapsed.Clear(); _cV1.Clear(); _cV2.Clear(); _cV3.Clear(); _cV4.Clear(); _cV5.Clear();
+                _cElapsed.Clear(); _cTVerh.Clear(); _cTKontr.Clear(); _cTNiz.Clear(); _cLoad.Clear(); _cMove.Clear();
                 rebuild = true;
             }
             byte[] buf;
@@ -1461,9 +1461,9 @@ namespace UPG
             string[] lines = text.Split('\n');
             for (int k = 0; k < lines.Length; k++)
             {
-                TimeSpan e; double a, b, c, d, kk;
-                if (!TryParseLine(lines[k], out e, out a, out b, out c, out d, out kk)) continue;
-                _cElapsed.Add(e); _cV1.Add(a); _cV2.Add(b); _cV3.Add(c); _cV4.Add(d); _cV5.Add(kk);
+                TimeSpan e; double tVerh, tKontr, tNiz, load, move;
+                if (!TryParseLine(lines[k], out e, out tVerh, out tKontr, out tNiz, out load, out move)) continue;
+                _cElapsed.Add(e); _cTVerh.Add(tVerh); _cTKontr.Add(tKontr); _cTNiz.Add(tNiz); _cLoad.Add(load); _cMove.Add(move);
             }
             // True is returned whenever bytes were consumed, even if none of the lines parsed.
             return true;
@@ -1548,15 +1548,13 @@ namespace UPG
                 if (string.IsNullOrEmpty(_logFilePath) || !File.Exists(_logFilePath)) return;
 
                 List<TimeSpan> elapsedList = _cElapsed;
-                List<double> v1 = _cV1;
-                List<double> v2 = _cV2;
-                List<double> v3 = _cV3;
-                // The local names cross over the cache lists on purpose. Local v5 holds the fourth
-                // value (load) and v4 holds the fifth (displacement). From here on v4 is
-                // displacement, plotted as series 3 "Перемещение", and v5 is the load shown as
-                // "Усил".
-                List<double> v5 = _cV4;
-                List<double> v4 = _cV5;
+                List<double> v1 = _cTVerh;
+                List<double> v2 = _cTKontr;
+                List<double> v3 = _cTNiz;
+                // v1..v4 follow the plotted series, so v4 is the displacement, plotted as series 3
+                // "Перемещение", and v5 is the load shown as "Усил".
+                List<double> v5 = _cLoad;
+                List<double> v4 = _cMove;
 
                 bool rebuilt;
                 try { rebuilt = ReadLogIncremental(); } catch { return; }
