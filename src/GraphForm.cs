@@ -1792,10 +1792,9 @@ namespace UPG
                 }
                 ca.AxisY.Interval = 1;
                 // Сброс StripLines и Annotations в chart
-                ChartArea axisX = _chart.ChartAreas[0];
                 // Markers are rebuilt from scratch on every redraw, so stale lines and labels from
                 // an earlier delta or checkbox state disappear.
-                DisposeStripLines(axisX);
+                DisposeStripLines(ca);
                 DisposeAnnotations();
                 if (_zeroCrossCheckBox.Checked && crystLoadIdx >= 0)
                 {
@@ -1813,7 +1812,7 @@ namespace UPG
                     sl.BorderColor = Color.LimeGreen;
                     sl.BorderDashStyle = ChartDashStyle.Dash;
                     sl.BorderWidth = 2;
-                    axisX.AxisX.StripLines.Add(sl);
+                    ca.AxisX.StripLines.Add(sl);
                     TextAnnotation ann = new TextAnnotation();
                     // The label shows the displacement at the marker and is anchored to the
                     // displacement series point, so it moves with that curve.
@@ -1826,7 +1825,7 @@ namespace UPG
                     ann.AnchorY = v4[closestIdx];
                     ann.AnchorDataPoint = _chart.Series[3].Points[closestIdx];
                     ann.AllowMoving = true;
-                    ann.AxisX = axisX.AxisX;
+                    ann.AxisX = ca.AxisX;
                     ann.AxisY = ca.AxisY;
                     _chart.Annotations.Add(ann);
                     if (crystEndIdx >= 0)
@@ -1842,7 +1841,7 @@ namespace UPG
                         slEnd.BorderColor = Color.Gold;
                         slEnd.BorderDashStyle = ChartDashStyle.Dash;
                         slEnd.BorderWidth = 2;
-                        axisX.AxisX.StripLines.Add(slEnd);
+                        ca.AxisX.StripLines.Add(slEnd);
                         TextAnnotation annEnd = new TextAnnotation();
                         annEnd.Text = v4[endClosestIdx].ToString("F2") + " мм";
                         annEnd.Font = _annFont;
@@ -1853,7 +1852,7 @@ namespace UPG
                         annEnd.AnchorY = v4[endClosestIdx];
                         annEnd.AnchorDataPoint = _chart.Series[3].Points[endClosestIdx];
                         annEnd.AllowMoving = true;
-                        annEnd.AxisX = axisX.AxisX;
+                        annEnd.AxisX = ca.AxisX;
                         annEnd.AxisY = ca.AxisY;
                         _chart.Annotations.Add(annEnd);
                     }
@@ -1871,7 +1870,7 @@ namespace UPG
                     sl.BorderColor = Color.DodgerBlue;
                     sl.BorderDashStyle = ChartDashStyle.Dash;
                     sl.BorderWidth = 2;
-                    axisX.AxisX.StripLines.Add(sl);
+                    ca.AxisX.StripLines.Add(sl);
                     TextAnnotation ann = new TextAnnotation();
                     ann.Text = "Кристаллизация";
                     ann.Font = _annFont;
@@ -1882,7 +1881,7 @@ namespace UPG
                     ann.AnchorY = v1[closestIdx];
                     ann.AnchorDataPoint = _chart.Series[0].Points[closestIdx];
                     ann.AllowMoving = true;
-                    ann.AxisX = axisX.AxisX;
+                    ann.AxisX = ca.AxisX;
                     ann.AxisY = ca.AxisY;
                     ann.AnchorOffsetX = 5;
                     ann.AnchorOffsetY = -25;
@@ -1898,7 +1897,6 @@ namespace UPG
                 _tooltipLabel.BringToFront();
                 if (hasUserZoom && _chart.Series[0].Points.Count > 0)
                 {
-                    ChartArea ca2 = _chart.ChartAreas[0];
                     if (savedHasWindow)
                     {
                         double winDays = saveMax - saveMin;
@@ -1911,17 +1909,17 @@ namespace UPG
                         double threshX = Math.Max((winDays) * 0.02, (1.0 / 24.0 / 30.0));
                         if (Math.Abs(saveMax - saveLastX) <= threshX && lastX > saveMax)
                         {
-                            ca2.AxisX.Maximum = lastX;
-                            ca2.AxisX.Minimum = lastX - winDays;
+                            ca.AxisX.Maximum = lastX;
+                            ca.AxisX.Minimum = lastX - winDays;
                         }
                         else
                         {
-                            ca2.AxisX.Minimum = saveMin;
-                            ca2.AxisX.Maximum = saveMax;
+                            ca.AxisX.Minimum = saveMin;
+                            ca.AxisX.Maximum = saveMax;
                         }
                     }
-                    ca2.AxisY.Minimum = saveMinY;
-                    ca2.AxisY.Maximum = saveMaxY;
+                    ca.AxisY.Minimum = saveMinY;
+                    ca.AxisY.Maximum = saveMaxY;
                 }
                 else
                 {
