@@ -1579,7 +1579,7 @@ namespace UPG
                     _lastDataX = (_experimentStart + _cElapsed[_cElapsed.Count - 1]).ToOADate();
                 }
                 TimeSpan curElapsed = elapsedList[elapsedList.Count - 1];
-                int crystLoadIdx = -1;
+                int zeroHoldIdx = -1;
                 double crystTempNorm = 0;
                 // Zero-hold detection: Тконтр must stay at |value| <= 0, i.e. exactly 0, for 20
                 // minutes of elapsed log time. The time is measured between timestamps, not
@@ -1604,7 +1604,7 @@ namespace UPG
                             }
                             if (crystInCross && (t - crystFirstCross) >= crystRequired)
                             {
-                                crystLoadIdx = i;
+                                zeroHoldIdx = i;
                                 break;
                             }
                         }
@@ -1617,9 +1617,9 @@ namespace UPG
                 int crystEndIdx = -1;
                 // Crystallization end on the chart: the first row from the zero-hold point on
                 // where Тконтр has dropped to -0.1 or below.
-                if (crystLoadIdx >= 0)
+                if (zeroHoldIdx >= 0)
                 {
-                    for (int i = crystLoadIdx; i < v2.Count; i++)
+                    for (int i = zeroHoldIdx; i < v2.Count; i++)
                     {
                         if (v2[i] <= -0.1)
                         {
@@ -1633,14 +1633,14 @@ namespace UPG
                 // least _crystallizationDelta above it. The start is the position of that minimum.
                 // At least two rows after the first negative value are required.
                 int crystStartIdx = -1;
-                int negLoadIdx = -1;
+                int negIdx = -1;
                 for (int i = 0; i < v1.Count; i++)
-                    if (v1[i] < 0) { negLoadIdx = i; break; }
-                if (negLoadIdx >= 0 && v1.Count > negLoadIdx + 2)
+                    if (v1[i] < 0) { negIdx = i; break; }
+                if (negIdx >= 0 && v1.Count > negIdx + 2)
                 {
-                    double minVal = v1[negLoadIdx];
-                    int minIdx = negLoadIdx;
-                    for (int i = negLoadIdx + 1; i < v1.Count; i++)
+                    double minVal = v1[negIdx];
+                    int minIdx = negIdx;
+                    for (int i = negIdx + 1; i < v1.Count; i++)
                     {
                         // The else-branch means a row that sets a new minimum never ends the
                         // search itself. Example with delta 0.5: -0.2, -1.0, -1.3, -0.7 gives min
@@ -1796,12 +1796,12 @@ namespace UPG
                 // an earlier delta or checkbox state disappear.
                 DisposeStripLines(ca);
                 DisposeAnnotations();
-                if (_zeroCrossCheckBox.Checked && crystLoadIdx >= 0)
+                if (_zeroCrossCheckBox.Checked && zeroHoldIdx >= 0)
                 {
                     // The marker goes on the first plotted point at or after the exact row time,
                     // because downsampling may have dropped that row. If every plotted point is
                     // earlier, index 0 is used.
-                    DateTime tExact = _experimentStart + elapsedList[crystLoadIdx];
+                    DateTime tExact = _experimentStart + elapsedList[zeroHoldIdx];
                     int closestIdx = 0;
                     for (int k = 0; k < dataTimes.Count; k++)
                         if (dataTimes[k] >= tExact) { closestIdx = k; break; }
