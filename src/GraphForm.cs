@@ -214,16 +214,16 @@ namespace UPG
             };
             topPanel.Controls.Add(_zeroCrossCheckBox);
             
-            Button _btnSavePdf = new Button();
-            _btnSavePdf.Text = "Сохранить PDF";
-            _btnSavePdf.Location = new Point(560, 7);
-            _btnSavePdf.Size = new Size(100, 28);
-            _btnSavePdf.BackColor = Color.FromArgb(60, 60, 60);
-            _btnSavePdf.ForeColor = Color.White;
-            _btnSavePdf.FlatStyle = FlatStyle.Flat;
-            _btnSavePdf.FlatAppearance.BorderSize = 1;
-            _btnSavePdf.Click += (s, e) => SaveChartToPdf();
-            topPanel.Controls.Add(_btnSavePdf);
+            Button btnSavePdf = new Button();
+            btnSavePdf.Text = "Сохранить PDF";
+            btnSavePdf.Location = new Point(560, 7);
+            btnSavePdf.Size = new Size(100, 28);
+            btnSavePdf.BackColor = Color.FromArgb(60, 60, 60);
+            btnSavePdf.ForeColor = Color.White;
+            btnSavePdf.FlatStyle = FlatStyle.Flat;
+            btnSavePdf.FlatAppearance.BorderSize = 1;
+            btnSavePdf.Click += (s, e) => SaveChartToPdf();
+            topPanel.Controls.Add(btnSavePdf);
             
             _pdfCommentBox = new TextBox();
             _pdfCommentBox.Location = new Point(670, 9);
