@@ -1060,7 +1060,6 @@ namespace UPG
         /// </summary>
         private void UpdateOverlayPositions()
         {
-            int chartWidth = ClientSize.Width;
             _usbLabel.Location = new Point(85, 44);
             _infoLabel.Location = new Point(_usbLabel.Width + 85, 44);
             _usbLabel.BringToFront();
@@ -1338,7 +1337,7 @@ namespace UPG
                             {
                                 var vid = vidProp.GetValue(_mainForm);
                                 var pid = pidProp.GetValue(_mainForm);
-                                if (vid != null && pid != null) usbText = "USB  VID:" + (vid != null ? vid.ToString() : null) + "  PID:" + (pid != null ? pid.ToString() : null);
+                                if (vid != null && pid != null) usbText = "USB  VID:" + vid.ToString() + "  PID:" + pid.ToString();
                             }
                             else
                             {
@@ -1348,7 +1347,7 @@ namespace UPG
                                 {
                                     var vid = vidField.GetValue(_mainForm);
                                     var pid = pidField.GetValue(_mainForm);
-                                    if (vid != null && pid != null) usbText = "USB  VID:" + (vid != null ? vid.ToString() : null) + "  PID:" + (pid != null ? pid.ToString() : null);
+                                    if (vid != null && pid != null) usbText = "USB  VID:" + vid.ToString() + "  PID:" + pid.ToString();
                                 }
                             }
                         }
