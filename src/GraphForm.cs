@@ -817,8 +817,8 @@ namespace UPG
                     XLColor condYel = XLColor.FromHtml("#FFFF00");
                     // The block rows 44..51, columns L..Q is wiped before the table is written, so
                     // values and borders set earlier in that area do not show through.
-                    for (int rr = 44; rr <= 51; rr++)
-                        for (int cc = 12; cc <= 17; cc++)
+                    for (int rr = tblHdrRow; rr <= 51; rr++)
+                        for (int cc = tblColL; cc <= 17; cc++)
                         {
                             ws.Cell(rr, cc).Value = "";
                             ws.Cell(rr, cc).Style.Font.Bold = false;
