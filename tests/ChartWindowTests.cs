@@ -31,7 +31,7 @@ namespace UPG.Tests
             Assert.True(g.Visible);
             Assert.False(main.Visible);
             Assert.Equal(log, Ui.Get<string>(g, "_logFilePath"));
-            Ui.Button(g, "Закрыть").PerformClick();
+            Ui.Control<Button>(g, "Закрыть").PerformClick();
             Assert.True(main.Visible);
             DS18b20.path = "";
             main.Controls.OfType<Button>().Single().PerformClick();
@@ -204,7 +204,7 @@ namespace UPG.Tests
             Form1 main;
             GraphForm g = Ui.Open(Ui.MarkerLog("first__14-12-2026-10-00.txt"), out main);
             string other = Ui.Log("other__01-02-2026-03-04.txt", new[] { Ui.Line(1, 1, 2, 3, 4, 5), Ui.Line(2, 1, 2, 3, 4, 5) });
-            Ui.Answer(() => Ui.Button(g, "Открыть лог").PerformClick(), other);
+            Ui.Answer(() => Ui.Control<Button>(g, "Открыть лог").PerformClick(), other);
             Assert.Equal("График — other__01-02-2026-03-04.txt", g.Text);
             Assert.Equal(other, DS18b20.path);
             Assert.Equal(2, Ui.Chart(g).Series[0].Points.Count);

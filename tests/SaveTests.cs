@@ -18,9 +18,9 @@ namespace UPG.Tests
             Form1 main;
             GraphForm g = Ui.Open(Ui.MarkerLog("pdf__14-12-2026-10-00.txt"), out main);
             string plain = Path.Combine(Ui.Dir, "plain.pdf"), commented = Path.Combine(Ui.Dir, "commented.pdf");
-            Assert.Equal(new[] { "Сохранено: " + plain }, Ui.Answer(() => Ui.Button(g, "Сохранить PDF").PerformClick(), plain));
+            Assert.Equal(new[] { "Сохранено: " + plain }, Ui.Answer(() => Ui.Control<Button>(g, "Сохранить PDF").PerformClick(), plain));
             Ui.Get<TextBox>(g, "_pdfCommentBox").Text = "Образец 7, влажность 18 %";
-            Ui.Answer(() => Ui.Button(g, "Сохранить PDF").PerformClick(), commented);
+            Ui.Answer(() => Ui.Control<Button>(g, "Сохранить PDF").PerformClick(), commented);
             using (PdfDocument first = PdfReader.Open(plain, PdfDocumentOpenMode.Import))
             using (PdfDocument second = PdfReader.Open(commented, PdfDocumentOpenMode.Import))
             {
@@ -30,7 +30,7 @@ namespace UPG.Tests
                 Assert.Equal(Ui.Chart(g).Height + 40, second.Pages[0].Height.Point, 3);
             }
             string blocked = Directory.CreateDirectory(Path.Combine(Ui.Dir, "blocked.pdf")).FullName;
-            Assert.StartsWith("Ошибка записи: ", Ui.Answer(() => Ui.Button(g, "Сохранить PDF").PerformClick(), blocked).Single());
+            Assert.StartsWith("Ошибка записи: ", Ui.Answer(() => Ui.Control<Button>(g, "Сохранить PDF").PerformClick(), blocked).Single());
         }
 
         [Fact]
@@ -39,7 +39,7 @@ namespace UPG.Tests
             Form1 main;
             GraphForm g = Ui.Open(Ui.MarkerLog("xlsx__14-12-2026-10-00.txt"), out main);
             string path = Path.Combine(Ui.Dir, "protocol.xlsx");
-            Assert.Equal(new[] { "Сохранено 40 строк" }, Ui.Answer(() => Ui.Button(g, "Сохранить Excel").PerformClick(), path));
+            Assert.Equal(new[] { "Сохранено 40 строк" }, Ui.Answer(() => Ui.Control<Button>(g, "Сохранить Excel").PerformClick(), path));
             Assert.False(File.Exists(Path.Combine(Ui.Dir, "protocol_chart.png")));
             using (XLWorkbook wb = new XLWorkbook(path))
             {
@@ -73,15 +73,15 @@ namespace UPG.Tests
         {
             Form1 main;
             GraphForm g = Ui.Open(Ui.Log("empty__14-12-2026-10-00.txt", new[] { "время;Тверх;Тконтр;Тниз;Усилие;Перемещение", "Конец опыта" }), out main);
-            Assert.Equal(new[] { "Нет данных" }, Ui.Answer(() => Ui.Button(g, "Сохранить Excel").PerformClick(), Path.Combine(Ui.Dir, "none.xlsx")));
+            Assert.Equal(new[] { "Нет данных" }, Ui.Answer(() => Ui.Control<Button>(g, "Сохранить Excel").PerformClick(), Path.Combine(Ui.Dir, "none.xlsx")));
             Assert.False(File.Exists(Path.Combine(Ui.Dir, "none.xlsx")));
             File.AppendAllText(Ui.Get<string>(g, "_logFilePath"), Ui.Line(0, 2, 1, 3, 10, 0) + "\n");
             // A folder standing at the chosen path makes the write fail, as a workbook held open elsewhere does.
             string blocked = Directory.CreateDirectory(Path.Combine(Ui.Dir, "blocked.xlsx")).FullName;
-            Assert.StartsWith("Ошибка записи: ", Ui.Answer(() => Ui.Button(g, "Сохранить Excel").PerformClick(), blocked).Single());
+            Assert.StartsWith("Ошибка записи: ", Ui.Answer(() => Ui.Control<Button>(g, "Сохранить Excel").PerformClick(), blocked).Single());
             Assert.False(File.Exists(Path.Combine(Ui.Dir, "blocked_chart.png")));
             File.Delete(Ui.Get<string>(g, "_logFilePath"));
-            Assert.Equal(new[] { "Лог-файл не найден" }, Ui.Answer(() => Ui.Button(g, "Сохранить Excel").PerformClick(), Path.Combine(Ui.Dir, "gone.xlsx")));
+            Assert.Equal(new[] { "Лог-файл не найден" }, Ui.Answer(() => Ui.Control<Button>(g, "Сохранить Excel").PerformClick(), Path.Combine(Ui.Dir, "gone.xlsx")));
         }
     }
 }

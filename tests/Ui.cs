@@ -96,11 +96,6 @@ namespace UPG.Tests
             Raise(Get<Timer>(g, timer), "OnTick", EventArgs.Empty);
         }
 
-        public static Button Button(GraphForm g, string text)
-        {
-            return g.Controls[0].Controls.OfType<Button>().Single(b => b.Text == text);
-        }
-
         public static T Control<T>(GraphForm g, string text) where T : Control
         {
             return g.Controls[0].Controls.OfType<T>().Single(c => c.Text == text);
